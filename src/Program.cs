@@ -60,19 +60,21 @@ namespace CleanPath
             GC.Collect();
             
             // Files are handled before folders. After a cancel, the remaining files are skipped,
-            // but the folder removal below still runs.
+            // and no folder is removed.
             foreach (string file in filesList)
             {
                 if (!_cancelOp)
                     ProcessFile(file);
             }
 
+            if (_cancelOp)
+                return;
+
             Console.WriteLine("Deleting Temporary Paths...");
             foreach (string path in pathList)
             {
-                // Unlike the file scan, this path is not lowercased, so only folders whose names
-                // are already lowercase pass the check.
-                if (PathIsValid(path) && Directory.Exists(path))
+                // As in the file scan, the path is lowercased for the check only.
+                if (PathIsValid(path.ToLower().Trim()) && Directory.Exists(path))
                     DoPathDelete(path);
             }
 
@@ -102,19 +104,20 @@ namespace CleanPath
 
             foreach (string path in listofPaths)
             {
-                // The path is lowercased here so that PathIsValid's case-sensitive suffix checks
-                // match names like "Bin" or "Debug".
-                tempString = path.ToLower().Trim();
+                // The path is lowercased for PathIsValid only, so that its case-sensitive suffix
+                // checks match names like "Bin" or "Debug"; the files are listed from the path as
+                // found.
+                tempString = path;
 
-                if (PathIsValid(tempString))
+                if (PathIsValid(tempString.ToLower().Trim()))
                 {
                     tempFilesList = Directory.GetFiles(tempString, "*.*");
                     result.AddRange(tempFilesList);
+                    continue;
                 }
 
-                // These pattern scans run for every path, whether or not it qualified above. In a
-                // qualifying folder, a file can be added twice: once by "*.*" and once by its
-                // extension.
+                // These pattern scans run only for paths that did not qualify above, so each file
+                // is added once.
                 tempFilesList = Directory.GetFiles(tempString, "*.ncb");
                 result.AddRange(tempFilesList);
 
@@ -272,8 +275,6 @@ namespace CleanPath
             {
                 try
                 {
-                    // A file listed twice is not an error the second time, because File.Delete
-                    // does nothing when the file is already gone.
                     File.Delete(fileName);
                 }
                 catch (Exception e)
