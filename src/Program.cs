@@ -104,46 +104,54 @@ namespace CleanPath
 
             foreach (string path in listofPaths)
             {
-                // The path is lowercased for PathIsValid only, so that its case-sensitive suffix
-                // checks match names like "Bin" or "Debug"; the files are listed from the path as
-                // found.
-                tempString = path;
-
-                if (PathIsValid(tempString.ToLower().Trim()))
+                // As in GetSubDirList, a folder whose files cannot be listed, for example because
+                // access is denied, adds no files instead of stopping the whole scan.
+                try
                 {
-                    tempFilesList = Directory.GetFiles(tempString, "*.*");
+                    // The path is lowercased for PathIsValid only, so that its case-sensitive suffix
+                    // checks match names like "Bin" or "Debug"; the files are listed from the path as
+                    // found.
+                    tempString = path;
+
+                    if (PathIsValid(tempString.ToLower().Trim()))
+                    {
+                        tempFilesList = Directory.GetFiles(tempString, "*.*");
+                        result.AddRange(tempFilesList);
+                        continue;
+                    }
+
+                    // These pattern scans run only for paths that did not qualify above, so each file
+                    // is added once.
+                    tempFilesList = Directory.GetFiles(tempString, "*.ncb");
                     result.AddRange(tempFilesList);
-                    continue;
+
+                    tempFilesList = Directory.GetFiles(tempString, "*.pdb");
+                    result.AddRange(tempFilesList);
+
+                    tempFilesList = Directory.GetFiles(tempString, "*.obj");
+                    result.AddRange(tempFilesList);
+
+                    tempFilesList = Directory.GetFiles(tempString, "*.dll");
+                    result.AddRange(tempFilesList);
+
+                    tempFilesList = Directory.GetFiles(tempString, "*.exe");
+                    foreach (string f in tempFilesList)
+                    {
+                        // This skips the running tool so it does not try to delete its own executable.
+                        // The lowercase comparison makes the match case-insensitive.
+                        if (Path.GetFileName(f).ToLower().Trim() != "cleanpath.exe")
+                            result.Add(f);
+                    }
+
+                    tempFilesList = Directory.GetFiles(tempString, "*.bsc");
+                    result.AddRange(tempFilesList);
+
+                    tempFilesList = Directory.GetFiles(tempString, "*.ilk");
+                    result.AddRange(tempFilesList);
                 }
-
-                // These pattern scans run only for paths that did not qualify above, so each file
-                // is added once.
-                tempFilesList = Directory.GetFiles(tempString, "*.ncb");
-                result.AddRange(tempFilesList);
-
-                tempFilesList = Directory.GetFiles(tempString, "*.pdb");
-                result.AddRange(tempFilesList);
-
-                tempFilesList = Directory.GetFiles(tempString, "*.obj");
-                result.AddRange(tempFilesList);
-
-                tempFilesList = Directory.GetFiles(tempString, "*.dll");
-                result.AddRange(tempFilesList);
-
-                tempFilesList = Directory.GetFiles(tempString, "*.exe");
-                foreach (string f in tempFilesList)
+                catch
                 {
-                    // This skips the running tool so it does not try to delete its own executable.
-                    // The lowercase comparison makes the match case-insensitive.
-                    if (Path.GetFileName(f).ToLower().Trim() != "cleanpath.exe")
-                        result.Add(f);
                 }
-
-                tempFilesList = Directory.GetFiles(tempString, "*.bsc");
-                result.AddRange(tempFilesList);
-
-                tempFilesList = Directory.GetFiles(tempString, "*.ilk");
-                result.AddRange(tempFilesList);
             }
 
             return result;
@@ -289,7 +297,16 @@ namespace CleanPath
         {
             string[] tempList = null;
             
-            tempList = Directory.GetDirectories(path);
+            // A folder that cannot be listed is reported like one that cannot be deleted.
+            try
+            {
+                tempList = Directory.GetDirectories(path);
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine(e.Message);
+                return;
+            }
 
             // Child folders are removed before their parent, so by the time the parent is deleted
             // it is already empty.

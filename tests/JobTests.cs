@@ -42,7 +42,9 @@ namespace CleanPath.Tests
         // Types the given text at once, then the answer to each prompt, given the file it asks about.
         private (List<string> asked, string output) Run(string args, string typed, Func<string, string> answer)
         {
-            var start = new ProcessStartInfo("script", new[] { "-qec", "dotnet \"" +
+            // Root reads any folder, so it gives up that right here, as an unreadable folder must be one.
+            string user = Environment.UserName == "root" ? "setpriv --bounding-set=-dac_override,-dac_read_search " : "";
+            var start = new ProcessStartInfo("script", new[] { "-qec", user + "dotnet \"" +
                 Path.Combine(AppContext.BaseDirectory, "cleanpath.dll") + "\" " + args, "/dev/null" })
             {
                 WorkingDirectory = _root,
@@ -82,7 +84,9 @@ namespace CleanPath.Tests
         [Fact]
         public void CleanNamedTree()
         {
-            var (asked, _) = Run("\"" + _root + "\"", "", file => file.EndsWith("lib.dll") ? "n" : "Y");
+            Directory.CreateDirectory(In("App_tfs/Release/locked"));
+            File.SetUnixFileMode(In("App_tfs/Release/locked"), UnixFileMode.None);
+            var (asked, output) = Run("\"" + _root + "\"", "", file => file.EndsWith("lib.dll") ? "n" : "Y");
 
             Assert.Equal(Offered.Select(In).OrderBy(f => f), asked.OrderBy(f => f));
             Assert.True(File.Exists(In("bin/lib.dll")));
@@ -90,6 +94,7 @@ namespace CleanPath.Tests
             Assert.False(Directory.Exists(In("App_tfs/Src/Bin")));
             Assert.True(File.Exists(In("App_tfs/Src/main.cs")));
             Assert.True(File.Exists(In("cleanpath.exe")));
+            Assert.DoesNotContain("Unhandled exception", output);
         }
 
         [Fact]
