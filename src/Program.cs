@@ -97,7 +97,6 @@ namespace CleanPath
         private static StringCollection GetFilesList(StringCollection listofPaths)
         {
             StringCollection result = null;
-            string tempString = string.Empty;
             string[] tempFilesList = null;
 
             result = new StringCollection();
@@ -111,30 +110,28 @@ namespace CleanPath
                     // The path is lowercased for PathIsValid only, so that its case-sensitive suffix
                     // checks match names like "Bin" or "Debug"; the files are listed from the path as
                     // found.
-                    tempString = path;
-
-                    if (PathIsValid(tempString.ToLower().Trim()))
+                    if (PathIsValid(path.ToLower().Trim()))
                     {
-                        tempFilesList = Directory.GetFiles(tempString, "*.*");
+                        tempFilesList = Directory.GetFiles(path, "*.*");
                         result.AddRange(tempFilesList);
                         continue;
                     }
 
                     // These pattern scans run only for paths that did not qualify above, so each file
                     // is added once.
-                    tempFilesList = Directory.GetFiles(tempString, "*.ncb");
+                    tempFilesList = Directory.GetFiles(path, "*.ncb");
                     result.AddRange(tempFilesList);
 
-                    tempFilesList = Directory.GetFiles(tempString, "*.pdb");
+                    tempFilesList = Directory.GetFiles(path, "*.pdb");
                     result.AddRange(tempFilesList);
 
-                    tempFilesList = Directory.GetFiles(tempString, "*.obj");
+                    tempFilesList = Directory.GetFiles(path, "*.obj");
                     result.AddRange(tempFilesList);
 
-                    tempFilesList = Directory.GetFiles(tempString, "*.dll");
+                    tempFilesList = Directory.GetFiles(path, "*.dll");
                     result.AddRange(tempFilesList);
 
-                    tempFilesList = Directory.GetFiles(tempString, "*.exe");
+                    tempFilesList = Directory.GetFiles(path, "*.exe");
                     foreach (string f in tempFilesList)
                     {
                         // This skips the running tool so it does not try to delete its own executable.
@@ -143,10 +140,10 @@ namespace CleanPath
                             result.Add(f);
                     }
 
-                    tempFilesList = Directory.GetFiles(tempString, "*.bsc");
+                    tempFilesList = Directory.GetFiles(path, "*.bsc");
                     result.AddRange(tempFilesList);
 
-                    tempFilesList = Directory.GetFiles(tempString, "*.ilk");
+                    tempFilesList = Directory.GetFiles(path, "*.ilk");
                     result.AddRange(tempFilesList);
                 }
                 catch
