@@ -43,8 +43,8 @@ namespace CleanPath.Tests
         private (List<string> asked, string output) Run(string args, string typed, Func<string, string> answer)
         {
             // Root reads any folder, so it gives up that right here, as an unreadable folder must be one.
-            string user = Environment.UserName == "root" ? "setpriv --bounding-set=-dac_override,-dac_read_search " : "";
-            var start = new ProcessStartInfo("script", new[] { "-qec", user + "dotnet \"" +
+            string dropRootRights = Environment.UserName == "root" ? "setpriv --bounding-set=-dac_override,-dac_read_search " : "";
+            var start = new ProcessStartInfo("script", new[] { "-qec", dropRootRights + "dotnet \"" +
                 Path.Combine(AppContext.BaseDirectory, "cleanpath.dll") + "\" " + args, "/dev/null" })
             {
                 WorkingDirectory = _root,
