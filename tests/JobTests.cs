@@ -87,6 +87,7 @@ namespace CleanPath.Tests
             Directory.CreateDirectory(In("App_tfs/Release/locked"));
             File.SetUnixFileMode(In("App_tfs/Release/locked"), UnixFileMode.None);
             var (asked, output) = Run("\"" + _root + "\"", "", file => file.EndsWith("lib.dll") ? "n" : "Y");
+            File.SetUnixFileMode(In("App_tfs/Release/locked"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
 
             Assert.Equal(Offered.Select(In).OrderBy(f => f), asked.OrderBy(f => f));
             Assert.True(File.Exists(In("bin/lib.dll")));
